@@ -10,13 +10,9 @@ using FenbeRen.Zero.DAL;
 
 namespace FenbeRen.Reviews.Core.Definitions;
 
-public interface IFlowDefinitionRepoEx : IRepo<FlowDefinition, string>, IFlowDefinitionRepo
-{
-}
+public interface IFlowDefinitionRepoEx : IRepo<FlowDefinition, string>, IFlowDefinitionRepo;
 
-public class FlowDefinitionRepo(ZeroDbContext db) : Repo<FlowDefinition, string>(db), IFlowDefinitionRepoEx
-{
-}
+public class FlowDefinitionRepo(ZeroDbContext db) : Repo<FlowDefinition, string>(db), IFlowDefinitionRepoEx;
 
 public class FlowDefinitionEntityTypeConfiguration : IEntityTypeConfiguration<FlowDefinition>
 {

@@ -17,13 +17,9 @@ public abstract class ReviewOpinion
     public string ReviewerId { get; set; } = "";
     public string ReviewerName { get; set; } = "";
 
-    public class Pass : ReviewOpinion
-    {
-    }
+    public class Pass : ReviewOpinion;
 
-    public class Fail : ReviewOpinion
-    {
-    }
+    public class Fail : ReviewOpinion;
 
     public class Return : ReviewOpinion
     {

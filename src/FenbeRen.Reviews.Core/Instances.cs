@@ -10,6 +10,7 @@ using FenbeRen.Reviews.Core.Definitions;
 using FenbeRen.Reviews.Core.Funs;
 using FenbeRen.Zero.Core;
 using FenbeRen.Zero.DAL;
+using Records = System.Collections.Generic.IEnumerable<Itminus.FunFlows.Flows.FlowInvocationRecord>;
 
 namespace FenbeRen.Reviews.Core.Instances;
 
@@ -37,9 +38,7 @@ public static class FlowInstanceExtensions
         ((JObject)(instance.Data["Participants"] ??= new JObject()))[funId] = participants;
 }
 
-public interface IReviewFlowInstanceRepoEx : IRepo<FlowInstance, string>, IFlowInstanceRepo
-{
-}
+public interface IReviewFlowInstanceRepoEx : IRepo<FlowInstance, string>, IFlowInstanceRepo;
 
 public class ReviewFlowInstanceRepo(ZeroDbContext db) : Repo<FlowInstance, string>(db), IReviewFlowInstanceRepoEx
 {
@@ -57,39 +56,39 @@ public class FlowInstanceEntityTypeConfiguration : IEntityTypeConfiguration<Flow
 
 public interface IReviewFlowInstanceBiz
 {
-    Task<FSharpResult<IEnumerable<FlowInvocationRecord>, IDomainErr>> SubmitAsync(Input_SubmitReviewFlows_ByDefinitionId input);
+    Task<FSharpResult<Records, IDomainErr>> SubmitAsync(Input_SubmitReviewFlows_ByDefinitionId input);
     Task<FSharpResult<Unit, IDomainErr>> ValidateInputParticipantRolesAsync(FlowInstance instance, IList<string> participantIds);
-    Task<FSharpResult<IEnumerable<FlowInvocationRecord>, IDomainErr>> ChooseCandicates(Input_ChooseReviewParticipants input);
+    Task<FSharpResult<Records, IDomainErr>> ChooseCandicates(Input_ChooseReviewParticipants input);
 }
 
 public class ReviewFlowInstanceBiz(IServiceProvider sp, IFlowInvoker invoker, IFlowDefinitionRepoEx defRepo, IReviewFlowInstanceRepoEx instanceRepo, IUserRepo userRepo)
     : IReviewFlowInstanceBiz
 {
-    public async Task<FSharpResult<IEnumerable<FlowInvocationRecord>, IDomainErr>> SubmitAsync(Input_SubmitReviewFlows_ByDefinitionId input)
+    public async Task<FSharpResult<Records, IDomainErr>> SubmitAsync(Input_SubmitReviewFlows_ByDefinitionId input)
     {
         var definition = await defRepo.FindAsync(input.DefinitionId);
-        if (definition is null) return Error<IEnumerable<FlowInvocationRecord>>("404", $"指定的流程定义不存在(DefinitionId={input.DefinitionId})");
+        if (definition is null) return Error<Records>("404", $"指定的流程定义不存在(DefinitionId={input.DefinitionId})");
         var participants = new JObject();
         foreach (var (funId, ids) in input.Participants)
         {
-            if (await FindParticipantsAsync(ids) is not { } found) return Error<IEnumerable<FlowInvocationRecord>>("404", $"节点{funId}的参与人不存在");
+            if (await FindParticipantsAsync(ids) is not { } found) return Error<Records>("404", $"节点{funId}的参与人不存在");
             participants[funId] = JToken.FromObject(found);
         }
-        IEnumerable<FlowInvocationRecord> records = [];
+        Records records = [];
         var instanceId = input.InstanceId;
         if (string.IsNullOrEmpty(instanceId))
         {
             var started = await invoker.StartAsync(sp, definition, JObject.FromObject(new { input.DocKind, input.DocCode, input.Author }));
-            if (started.IsError) return Error<IEnumerable<FlowInvocationRecord>>("400", started.ErrorValue);
+            if (started.IsError) return Error<Records>("400", started.ErrorValue);
             records = started.ResultValue;
             instanceId = started.ResultValue[0].InstanceId;
         }
         else if ((await instanceRepo.FindAsync(instanceId))?.DefinitionId != definition.Id)
-            return Error<IEnumerable<FlowInvocationRecord>>("404", $"指定的流程实例不存在(id={instanceId}, DefinitionId={definition.Id})");
+            return Error<Records>("404", $"指定的流程实例不存在(id={instanceId}, DefinitionId={definition.Id})");
         var signalled = await invoker.SignalAsync(sp, instanceId, "等待提交", participants);
         return signalled.IsOk
-            ? FSharpResult<IEnumerable<FlowInvocationRecord>, IDomainErr>.NewOk(records.Concat(signalled.ResultValue).ToList())
-            : Error<IEnumerable<FlowInvocationRecord>>("400", signalled.ErrorValue);
+            ? FSharpResult<Records, IDomainErr>.NewOk(records.Concat(signalled.ResultValue).ToList())
+            : Error<Records>("400", signalled.ErrorValue);
     }
 
     public async Task<FSharpResult<Unit, IDomainErr>> ValidateInputParticipantRolesAsync(FlowInstance instance, IList<string> participantIds)
@@ -106,13 +105,13 @@ public class ReviewFlowInstanceBiz(IServiceProvider sp, IFlowInvoker invoker, IF
         return FSharpResult<Unit, IDomainErr>.NewOk(null!);
     }
 
-    public async Task<FSharpResult<IEnumerable<FlowInvocationRecord>, IDomainErr>> ChooseCandicates(Input_ChooseReviewParticipants input)
+    public async Task<FSharpResult<Records, IDomainErr>> ChooseCandicates(Input_ChooseReviewParticipants input)
     {
-        if (await FindParticipantsAsync(input.Participants) is not { } found) return Error<IEnumerable<FlowInvocationRecord>>("404", "参与人不存在");
+        if (await FindParticipantsAsync(input.Participants) is not { } found) return Error<Records>("404", "参与人不存在");
         var signalled = await invoker.SignalAsync(sp, input.InstanceId, "等待选择审核人", JToken.FromObject(found));
         return signalled.IsOk
-            ? FSharpResult<IEnumerable<FlowInvocationRecord>, IDomainErr>.NewOk(signalled.ResultValue)
-            : Error<IEnumerable<FlowInvocationRecord>>("400", signalled.ErrorValue);
+            ? FSharpResult<Records, IDomainErr>.NewOk(signalled.ResultValue)
+            : Error<Records>("400", signalled.ErrorValue);
     }
 
     /// <summary>The users of those ids as participants; null when one is no user.</summary>

@@ -27,13 +27,9 @@ public record Input_NewFlowSelction(string SelectionCode, string DefinitionId);
 
 public record Input_UpdateFlowSelectionById(int SelectionId, string DefinitionId);
 
-public interface IFlowSelectionRepo : IRepo<FlowSelection, int>
-{
-}
+public interface IFlowSelectionRepo : IRepo<FlowSelection, int>;
 
-public class FlowSelectionRepo(ZeroDbContext db) : Repo<FlowSelection, int>(db), IFlowSelectionRepo
-{
-}
+public class FlowSelectionRepo(ZeroDbContext db) : Repo<FlowSelection, int>(db), IFlowSelectionRepo;
 
 public class FlowSelectionEntityTypeConfiguration : IEntityTypeConfiguration<FlowSelection>
 {

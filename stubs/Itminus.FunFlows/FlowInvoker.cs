@@ -2,10 +2,10 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.FSharp.Core;
 using Newtonsoft.Json.Linq;
-using Itminus.FSharpExtensions;
 using Itminus.FunFlows.Definitions;
 using Itminus.FunFlows.Flows;
 using Itminus.FunFlows.Storages;
+using RunResult = Microsoft.FSharp.Core.FSharpResult<System.Collections.Generic.IList<Itminus.FunFlows.Flows.FlowInvocationRecord>, string>;
 
 namespace Itminus.FunFlows;
 
@@ -20,13 +20,13 @@ public interface IFun
 
 public interface IFlowInvoker
 {
-    Task<FSharpResult<IList<FlowInvocationRecord>, string>> StartAsync(IServiceProvider sp, FlowDefinition definition, JObject data);
-    Task<FSharpResult<IList<FlowInvocationRecord>, string>> SignalAsync(IServiceProvider sp, string instanceId, string signal, JToken payload);
+    Task<RunResult> StartAsync(IServiceProvider sp, FlowDefinition definition, JObject data);
+    Task<RunResult> SignalAsync(IServiceProvider sp, string instanceId, string signal, JToken payload);
 }
 
 public class FlowInvoker : IFlowInvoker
 {
-    public async Task<FSharpResult<IList<FlowInvocationRecord>, string>> StartAsync(IServiceProvider sp, FlowDefinition definition, JObject data)
+    public async Task<RunResult> StartAsync(IServiceProvider sp, FlowDefinition definition, JObject data)
     {
         var instance = new FlowInstance
         {
@@ -42,7 +42,7 @@ public class FlowInvoker : IFlowInvoker
         return await RunAsync(sp, definition, instance, definition.Funs.FirstOrDefault()?.Id, null, null);
     }
 
-    public async Task<FSharpResult<IList<FlowInvocationRecord>, string>> SignalAsync(IServiceProvider sp, string instanceId, string signal, JToken payload)
+    public async Task<RunResult> SignalAsync(IServiceProvider sp, string instanceId, string signal, JToken payload)
     {
         var instance = await sp.GetRequiredService<IFlowInstanceRepo>().GetByIdAsync(instanceId);
         if (instance is null) return Error($"流程实例不存在(id={instanceId})");
@@ -54,7 +54,7 @@ public class FlowInvoker : IFlowInvoker
         return await RunAsync(sp, definition, instance, funId, signal, payload);
     }
 
-    private static async Task<FSharpResult<IList<FlowInvocationRecord>, string>> RunAsync(
+    private static async Task<RunResult> RunAsync(
         IServiceProvider sp, FlowDefinition definition, FlowInstance instance, string? funId, string? signal, JToken? payload)
     {
         var records = new List<FlowInvocationRecord>();
@@ -70,9 +70,8 @@ public class FlowInvoker : IFlowInvoker
             records.Add(new(instance.Id, fun.Id, instance.ExecutionStatus));
         } while (instance.ExecutionStatus == FlowStatus.Running);
         await sp.GetRequiredService<IFlowInstanceRepo>().SaveAsync();
-        return FSharpResultFactory.ToOkResult<IList<FlowInvocationRecord>, string>(records);
+        return RunResult.NewOk(records);
     }
 
-    private static FSharpResult<IList<FlowInvocationRecord>, string> Error(string message) =>
-        FSharpResultFactory.ToErrResult<IList<FlowInvocationRecord>, string>(message);
+    private static RunResult Error(string message) => RunResult.NewError(message);
 }
