@@ -46,15 +46,15 @@ namespace FenbeRen.Reviews.WebApi.Controllers
 
             if (id == 0) return ErrorInfo.MakeFieldError("id", "id不可为空");
 
-            var q = await _selectionRepo.FindAsync(id);
+            var selection = await _selectionRepo.FindAsync(id);
 
-            if (q is null)
+            if (selection is null)
             {
                 return ErrorInfo.MakeNew("404", $"指定的{nameof(FlowSelection)}不存在(id={id})");
             }
             else
             {
-                return q.ToSuccessfulResp();
+                return selection.ToSuccessfulResp();
             }
 
         }
@@ -65,7 +65,7 @@ namespace FenbeRen.Reviews.WebApi.Controllers
         {
             if (current == 0) current = 1;
             if (pageSize == 0) pageSize = 100;
-            var q = await _selectionRepo.PaginateAsync(current, pageSize, (q) =>
+            var page = await _selectionRepo.PaginateAsync(current, pageSize, (q) =>
             {
                 if (id.HasValue)
                 {
@@ -87,7 +87,7 @@ namespace FenbeRen.Reviews.WebApi.Controllers
                 return q;
             });
 
-            return q.ToPagedResp();
+            return page.ToPagedResp();
         }
 
         [HttpPost]
@@ -102,9 +102,9 @@ namespace FenbeRen.Reviews.WebApi.Controllers
             }
             else
             {
-                var f = resp.ResultValue;
-                var def = f.Definition;
-                _logger.LogInformation("【流程选定】新增选定成功：Code={code}, 流程定义={defId}(Name={defName},Version={defVer})", f.Code, f.Definition.Id, def.DisplayName, def.Version);
+                var selection = resp.ResultValue;
+                var def = selection.Definition;
+                _logger.LogInformation("【流程选定】新增选定成功：Code={code}, 流程定义={defId}(Name={defName},Version={defVer})", selection.Code, selection.Definition.Id, def.DisplayName, def.Version);
 
             }
 
@@ -124,9 +124,9 @@ namespace FenbeRen.Reviews.WebApi.Controllers
             }
             else
             {
-                var f = resp.ResultValue;
-                var def = f.Definition;
-                _logger.LogInformation("【流程选定】删除选定成功：Id={id},Code={code}, 流程定义={defId}(Name={defName},Version={defVer})", f.Id, f.Code, f.Definition.Id, def.DisplayName, def.Version);
+                var selection = resp.ResultValue;
+                var def = selection.Definition;
+                _logger.LogInformation("【流程选定】删除选定成功：Id={id},Code={code}, 流程定义={defId}(Name={defName},Version={defVer})", selection.Id, selection.Code, selection.Definition.Id, def.DisplayName, def.Version);
 
             }
 
@@ -142,9 +142,9 @@ namespace FenbeRen.Reviews.WebApi.Controllers
                 var err = resp.ErrorValue;
                 _logger.LogInformation("【流程选定】更新选定发生错误：{errCode}，{errMsg}。FlowSelectionId={id}", err.Code, err.Message, input.SelectionId);
             }else{
-                var f = resp.ResultValue;
-                var def = f.Definition;
-                _logger.LogInformation("【流程选定】更新选定成功：Id={id},Code={code}, 流程定义={defId}(Name={defName},Version={defVer})", f.Id, f.Code, f.Definition.Id, def.DisplayName, def.Version);
+                var selection = resp.ResultValue;
+                var def = selection.Definition;
+                _logger.LogInformation("【流程选定】更新选定成功：Id={id},Code={code}, 流程定义={defId}(Name={defName},Version={defVer})", selection.Id, selection.Code, selection.Definition.Id, def.DisplayName, def.Version);
             }
 
             return resp.ToResp();

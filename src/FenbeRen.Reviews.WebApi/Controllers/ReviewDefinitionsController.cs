@@ -70,7 +70,7 @@ namespace FenbeRen.Reviews.WebApi.Controllers
         {
             if (current == 0) current = 1;
             if (pageSize == 0) pageSize = 100;
-            var q = await _defRepo.PaginateAsync(current, pageSize, (q) =>
+            var page = await _defRepo.PaginateAsync(current, pageSize, (q) =>
             {
                 q = q.Where(d => d.Area == "审批流");
                 if (!string.IsNullOrEmpty(id))
@@ -86,7 +86,7 @@ namespace FenbeRen.Reviews.WebApi.Controllers
                 return q;
             });
 
-            return q.ToPagedResp();
+            return page.ToPagedResp();
 
         }
 
@@ -115,9 +115,7 @@ namespace FenbeRen.Reviews.WebApi.Controllers
         [HttpPost]
         public async Task<Resp<FlowDefinition>> Upload(IFormFile json)
         {
-            var req = json;
-
-            using var stream = req.OpenReadStream();
+            using var stream = json.OpenReadStream();
             using var reader = new System.IO.StreamReader(stream);
             var jsonStr = await reader.ReadToEndAsync();
             var resp = await _defBiz.UploadAsync(new Input_UploadFlowDefinition(jsonStr));

@@ -157,8 +157,7 @@ public class ReviewInstancesController : ControllerBase
             definitionId, instanceId, userId, userName);
         var result = await _executor.ExecuteAsync<IEnumerable<FlowInvocationRecord>, IDomainErr>(async () =>
             {
-                var re = await _instanceBiz.SubmitAsync(new Input_SubmitReviewFlows_ByDefinitionId(definitionId, docKind, docCode, instanceId, author, participants));
-                return re;
+                return await _instanceBiz.SubmitAsync(new Input_SubmitReviewFlows_ByDefinitionId(definitionId, docKind, docCode, instanceId, author, participants));
             });
         return result.ToResp<IEnumerable<FlowInvocationRecord>>();
     }
@@ -200,8 +199,7 @@ public class ReviewInstancesController : ControllerBase
         var r = await _instanceBiz.ValidateInputParticipantRolesAsync(instance, participants);
         if (r.IsError)
         {
-            var iRrr = r.ErrorValue;
-            return iRrr.ToErrorInfo();
+            return r.ErrorValue.ToErrorInfo();
         }
         // 获取用户信息
         var userId = HttpContext.GetStdUserId() ?? string.Empty;
@@ -213,8 +211,7 @@ public class ReviewInstancesController : ControllerBase
         var result = await _executor.ExecuteAsync<IEnumerable<FlowInvocationRecord>, IDomainErr>(async () =>
             {
                 var inputArgs = new Input_ChooseReviewParticipants(definitionId, instanceId, participants);
-                var rResult = await _instanceBiz.ChooseCandicates(inputArgs);
-                return rResult;
+                return await _instanceBiz.ChooseCandicates(inputArgs);
             });
         return result.ToResp<IEnumerable<FlowInvocationRecord>>();
     }
@@ -341,10 +338,10 @@ public class ReviewInstancesController : ControllerBase
     /// 验证当前操作用户是否为流程参与人。
     /// </summary>
     [NonAction]
-    private async Task<FSharpResult<FlowInstance, ErrorInfo>> ValidatePermissionAsync(IFlowInstanceRepo instanRepo, string instanceId)
+    private async Task<FSharpResult<FlowInstance, ErrorInfo>> ValidatePermissionAsync(IFlowInstanceRepo instanceRepo, string instanceId)
     {
         // 1. 权限：找到申请人、及当前审核者列表
-        var instance = await instanRepo.GetByIdAsync(instanceId);
+        var instance = await instanceRepo.GetByIdAsync(instanceId);
         // - 不存在判断
         if (instance is null)
         {
