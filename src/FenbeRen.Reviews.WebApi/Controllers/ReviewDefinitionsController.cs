@@ -46,7 +46,7 @@ namespace FenbeRen.Reviews.WebApi.Controllers
             _logger = logger;
         }
 
-        public record FlowDefinitionDetails(Itminus.FunFlows.Definitions.FlowDefinition Definition, string DotGraph);
+        public record FlowDefinitionDetails(FlowDefinition Definition, string DotGraph);
         [HttpGet]
         public async Task<Resp<FlowDefinitionDetails>> Details(string id)
         {
@@ -66,7 +66,7 @@ namespace FenbeRen.Reviews.WebApi.Controllers
 
 
         [HttpGet]
-        public async Task<Resp<IList<Itminus.FunFlows.Definitions.FlowDefinition>>> Pages(int current, int pageSize, string id, string kind)
+        public async Task<Resp<IList<FlowDefinition>>> Pages(int current, int pageSize, string id, string kind)
         {
             if (current == 0) current = 1;
             if (pageSize == 0) pageSize = 100;
@@ -91,7 +91,7 @@ namespace FenbeRen.Reviews.WebApi.Controllers
         }
 
         [HttpGet]
-        public async Task<Resp<IList<Itminus.FunFlows.Definitions.FlowDefinition>>> SearchByKeyword(string keyword)
+        public async Task<Resp<IList<FlowDefinition>>> SearchByKeyword(string keyword)
         {
             var defs = 
                 await _defRepo.TopAsync(50, (q) =>

@@ -38,19 +38,19 @@ namespace FenbeRen.Reviews.WebApi.Controllers;
 [Authorize]
 public class ReviewInstancesController : ControllerBase
 {
-    private readonly FenbeRen.Zero.ITransactionalExecutor _executor;
+    private readonly ITransactionalExecutor _executor;
     private readonly IFlowInstanceRepo _instanceRepo;
     private readonly IServiceProvider _sp;
     private readonly IAuthorizationService _authSvc;
-    private readonly FenbeRen.Reviews.Core.Instances.IReviewFlowInstanceRepoEx _instRepoEx;
-    private readonly FenbeRen.Reviews.Core.Definitions.IFlowDefinitionRepoEx _defRepoEx;
-    private readonly FenbeRen.Reviews.Core.Instances.IReviewFlowInstanceBiz _instanceBiz;
+    private readonly IReviewFlowInstanceRepoEx _instRepoEx;
+    private readonly IFlowDefinitionRepoEx _defRepoEx;
+    private readonly IReviewFlowInstanceBiz _instanceBiz;
     private readonly IFlowInvoker _flowInvoker;
     private readonly IUserRepo _userRepo;
     private readonly ILogger<ReviewInstancesController> _logger;
 
     public ReviewInstancesController(
-        FenbeRen.Zero.ITransactionalExecutor executor,
+        ITransactionalExecutor executor,
         IFlowInstanceRepo instanceRepo,
         IServiceProvider sp,
         IAuthorizationService authSvc,
